@@ -105,7 +105,7 @@ internal static class ReticlePreview
         float cy = Mathf.Clamp(y, bottom, top);
         float dx = x - cx;
         float dy = y - cy;
-        return Mathf.Clamp01(0.5f - Mathf.Sqrt(dx * dx + dy * dy));
+        return Mathf.Clamp01(1f - Mathf.Sqrt(dx * dx + dy * dy));
     }
 
     private static Color32 Over(Color front, Color behind)
