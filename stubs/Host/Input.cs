@@ -40,7 +40,6 @@ namespace UnityEngine.InputSystem
         public readonly Vector2Control position = new Vector2Control(), delta = new Vector2Control();
         public readonly ButtonControl leftButton = new ButtonControl { displayName = "Left Button" };
         public readonly ButtonControl middleButton = new ButtonControl { displayName = "Middle Button" };
-        public readonly ButtonControl rightButton = new ButtonControl { displayName = "Right Button" };
 
         // Moves the pointer without a delta.
         public void WarpCursorPosition(Vector2 position) => this.position.value = position;
@@ -79,11 +78,9 @@ namespace UnityEngine.InputSystem
 
         public InputAction(string name = null, InputActionType type = default, string binding = null)
         {
-            this.name = name;
             if (binding != null) list.Add(new InputBinding { path = binding });
         }
 
-        public string name { get; }
         public bool enabled { get; private set; }
         public IReadOnlyList<InputBinding> bindings => list;
 
@@ -122,7 +119,6 @@ namespace UnityEngine.InputSystem
                 {
                     "leftButton" => Mouse.current.leftButton,
                     "middleButton" => Mouse.current.middleButton,
-                    "rightButton" => Mouse.current.rightButton,
                     _ => null,
                 },
                 _ => null,

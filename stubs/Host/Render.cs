@@ -84,12 +84,10 @@ namespace UnityEngine
 
     public sealed class Camera : Component
     {
-        public float fieldOfView = 60f;
-
-        // Screen points count from the bottom-left corner, as in Unity.
+        // A 60 degree field of view; screen points count from the bottom-left corner.
         public Ray ScreenPointToRay(Vector3 position)
         {
-            float tan = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float tan = MathF.Tan(30f * Mathf.Deg2Rad);
             var local = new Vector3(
                 (position.x / Screen.width * 2f - 1f) * tan * Screen.width / Screen.height,
                 (position.y / Screen.height * 2f - 1f) * tan, 1f);
