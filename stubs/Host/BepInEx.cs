@@ -76,17 +76,16 @@ namespace BepInEx.Configuration
 
     public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        readonly T min, max;
+
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            MinValue = minValue;
-            MaxValue = maxValue;
+            min = minValue;
+            max = maxValue;
         }
 
-        public T MinValue { get; }
-        public T MaxValue { get; }
-
         public override object Clamp(object value) =>
-            MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+            min.CompareTo(value) > 0 ? min : max.CompareTo(value) < 0 ? max : value;
     }
 
     public sealed class ConfigDescription
@@ -105,17 +104,16 @@ namespace BepInEx.Configuration
     {
         readonly ConfigFile file;
         readonly (string, string) id;
+        readonly ConfigDescription description;
         T current;
 
         internal ConfigEntry(ConfigFile file, (string, string) id, ConfigDescription description, T value)
         {
             this.file = file;
             this.id = id;
-            Description = description;
+            this.description = description;
             Value = value;
         }
-
-        public ConfigDescription Description { get; }
 
         // A set is clamped to the entry's range and saved.
         public T Value
@@ -123,7 +121,7 @@ namespace BepInEx.Configuration
             get => current;
             set
             {
-                current = Description?.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
+                current = description?.AcceptableValues == null ? value : (T)description.AcceptableValues.Clamp(value);
                 file.Set(id, current is bool b ? (b ? "true" : "false") : Convert.ToString(current, CultureInfo.InvariantCulture));
             }
         }

@@ -1,6 +1,6 @@
 // Stand-ins for the three other plug-ins that FATE Aiming reaches by name through reflection:
 // Camera Turn (the camera's heading), Rebind (key rebinding) and Mod Menu (a settings menu).
-// The static members marked "host side" are what a user does in those plug-ins.
+// Members marked "host side" are what a user does in those plug-ins; the lists are what they show.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
