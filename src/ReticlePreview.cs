@@ -46,10 +46,11 @@ internal static class ReticlePreview
 
         // Scale crosshair and ring down together when either would leave the texture.
         float arm0 = 12f * scale, outer0 = arm0 * ringScale;
-        // Max with 1 keeps the divisor positive at scale 0. For example, scale 10 and ringScale
-        // 1.5 give arm0 120 and outer0 180; limit is 75.5, so fit is about 0.42, giving an arm of
-        // about 50 and an outer radius of 75.5.
-        float fit = Mathf.Min(1f, limit / Mathf.Max(arm0, Mathf.Max(outer0, 1f)));
+        // A bar reaches gap + arm + half its thickness, 0.4 + 1 + 0.125 = 1.525 arms from the
+        // centre. Max with 1 keeps the divisor positive at scale 0. For example, scale 10 and
+        // ringScale 1.5 give arm0 120 (reaching 183) and outer0 180; limit is 75.5, so fit is about
+        // 0.41, giving an arm of about 49.5 and an outer radius of about 74.
+        float fit = Mathf.Min(1f, limit / Mathf.Max(arm0 * 1.525f, Mathf.Max(outer0, 1f)));
         float arm = arm0 * fit;
         float outer = outer0 * fit;
         float band = Mathf.Clamp01(thicknessShare) * outer;
