@@ -690,12 +690,12 @@ public sealed class AimingPlugin : BaseUnityPlugin
         // The effective path shows the binding after any Rebind override, not just the config
         // value.
         var bound = toggle.bindings.Count > 0 ? toggle.bindings[0].effectivePath : "none";
-        var active = toggle.activeControl == null ? "none" : toggle.activeControl.displayName;
+        var control = toggle.activeControl == null ? "none" : toggle.activeControl.displayName;
         var managerType = cursorType ?? FindType("Tableflip.CursorManager");
         var manager = managerType == null ? null : ManagerInstance(managerType);
         var current = manager == null ? null : CurrentCursor(manager);
         Logger.LogInfo($"aim state: applied={applied} armed={armed} hold={hold.Value} toggleEnabled={toggle.enabled} " +
-            $"bound={bound} active={active} focus={Application.isFocused} blocked={blocked} " +
+            $"bound={bound} active={control} focus={Application.isFocused} blocked={blocked} " +
             $"reason={BlockReason()} rebindBlocked={rebindBlockedNow} modMenuBlocked={modMenuBlockedNow} clickToWalk={clickToWalk.Value} invertVertical={invertVertical.Value} moveGates={moveGates} controller={ControllerConnected()} " +
             $"mode={(broker == null ? "no-broker" : $"{broker.ActiveInputMode}/{broker.LocalInputBehavior}")} " +
             $"cursorMode={(current==null?"none":current.ToString())} " +
@@ -771,7 +771,7 @@ public sealed class AimingPlugin : BaseUnityPlugin
 
     void Track(Mouse mouse)
     {
-        var mouse_pos = mouse.position.ReadValue();
+        var position = mouse.position.ReadValue();
         // Any lock-mode change, whether ours or the game's, restarts the three-frame settle,
         // because the pointer position jumps when the mode changes.
         if (Cursor.lockState != lastLock)
@@ -792,15 +792,15 @@ public sealed class AimingPlugin : BaseUnityPlugin
             return;
         }
 
-        float dx = mouse_pos.x - lastX;
-        float dy = mouse_pos.y - lastY;
+        float dx = position.x - lastX;
+        float dy = position.y - lastY;
         // In Locked mode the position does not move, so the device delta is used instead of the
         // position difference.
         if (Cursor.lockState == CursorLockMode.Locked)
         {
-            var locked_delta = mouse.delta.ReadValue();
-            dx = locked_delta.x;
-            dy = locked_delta.y;
+            var lockedDelta = mouse.delta.ReadValue();
+            dx = lockedDelta.x;
+            dy = lockedDelta.y;
         }
 
         // A single frame that large is a teleport, not a flick (a warp, a window
@@ -949,8 +949,8 @@ public sealed class AimingPlugin : BaseUnityPlugin
     {
         var plugin = active;
         if (plugin == null || !plugin.applied) return;
-        var gamera = ProdigyCamera.GameCamera;
-        if (gamera == null) return;
+        var gameCamera = ProdigyCamera.GameCamera;
+        if (gameCamera == null) return;
 
         var saved = SavedRotation(__instance);
         // The camera-marker icon is rotated by the aim yaw on top of its saved rotation. Every
@@ -966,7 +966,7 @@ public sealed class AimingPlugin : BaseUnityPlugin
         // plane.
         float heading = Mathf.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
         __instance.transform.rotation = Quaternion.AngleAxis(
-            gamera.transform.eulerAngles.y - heading, Vector3.up) * saved;
+            gameCamera.transform.eulerAngles.y - heading, Vector3.up) * saved;
     }
 
     // While aiming, the game's mouse location is the point under the reticle
@@ -977,12 +977,12 @@ public sealed class AimingPlugin : BaseUnityPlugin
         if (plugin == null) return;
         plugin.locHits++;
         if (!plugin.applied) return;
-        var gamera = ProdigyCamera.GameCamera;
-        if (gamera == null) return;
+        var gameCamera = ProdigyCamera.GameCamera;
+        if (gameCamera == null) return;
 
         // ScreenPointToRay uses bottom-left origin screen coordinates, the same space as reticleY,
         // so no flip is needed here, unlike in Draw.
-        var ray = gamera.ScreenPointToRay(new Vector3(plugin.reticleX, plugin.reticleY, 0f));
+        var ray = gameCamera.ScreenPointToRay(new Vector3(plugin.reticleX, plugin.reticleY, 0f));
         // The ray is cast only against the game's navigation layers. A miss gives the point 100
         // units along the ray, so the result is never left pointing at the hidden cursor.
         __result = Physics.Raycast(ray, out var hit, MaxRange, NavigationLayers(__instance))
