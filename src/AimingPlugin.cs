@@ -17,7 +17,7 @@ namespace GarreRel.FateAiming;
 // FATE Aiming mode: the aim key hides the cursor and shows a reticle. Horizontal mouse
 // movement turns the camera through FATE Camera Turn, vertical movement lifts the reticle;
 // WASD still drives the player.
-[BepInPlugin("garrerel.fate.aiming", "FATE Aiming", "0.5.6")]
+[BepInPlugin(Guid, "FATE Aiming", "0.5.6")]
 [BepInDependency("partghost.fate.wasd")]
 [BepInDependency("partghost.fate.cameraturn")]
 [BepInDependency("zombieghost.rebind", BepInDependency.DependencyFlags.SoftDependency)]
@@ -42,33 +42,28 @@ public sealed class AimingPlugin : BaseUnityPlugin
 
     /// <summary>
     /// Per-frame callbacks live on their own persistent GameObject rather than on the plugin. Each
-    /// call reads active once into a local, so a Shutdown between frames only turns that call into
-    /// a no-op.
+    /// call reads active once, so a Shutdown between frames only turns that call into a no-op.
     /// </summary>
     sealed class Driver : MonoBehaviour
     {
         void Update()
         {
-            var plugin = active;
-            plugin?.Tick();
+            active?.Tick();
         }
 
         void LateUpdate()
         {
-            var plugin = active;
-            plugin?.LateTick();
+            active?.LateTick();
         }
 
         void OnGUI()
         {
-            var plugin = active;
-            plugin?.Draw();
+            active?.Draw();
         }
 
         void OnApplicationFocus(bool focused)
         {
-            var plugin = active;
-            plugin?.Focus(focused);
+            active?.Focus(focused);
         }
     }
 
@@ -76,8 +71,7 @@ public sealed class AimingPlugin : BaseUnityPlugin
     /// Holds only types that were found. A miss is never stored, so a mod that loads later can
     /// still be found on a later lookup.
     /// </summary>
-    static readonly System.Collections.Generic.Dictionary<string, System.Type> foundTypes =
-        new System.Collections.Generic.Dictionary<string, System.Type>(System.StringComparer.Ordinal);
+    static readonly Dictionary<string, Type> foundTypes = new Dictionary<string, Type>(StringComparer.Ordinal);
 
     Harmony harmony;
     InputAction toggle, attack, interact;
