@@ -29,8 +29,7 @@ public sealed class AimingPlugin : BaseUnityPlugin
     /// </summary>
     public const string Guid = "garrerel.fate.aiming";
     /// <summary>
-    /// World units along the aim ray: the raycast length in Location, and also the divisor that
-    /// turns RingThickness into whole hundredths for the ring texture.
+    /// World units along the aim ray: the raycast length in Location.
     /// </summary>
     const float MaxRange = 100f;
 
@@ -1428,7 +1427,7 @@ public sealed class AimingPlugin : BaseUnityPlugin
         if (opacity <= 0.001f) return;
         // ringThickness is a share of the radius: 1 fills the circle.
         int steps = Mathf.Clamp(
-            Mathf.RoundToInt(Mathf.Clamp(ringThickness.Value, 0.01f, 1f) * MaxRange),
+            Mathf.RoundToInt(Mathf.Clamp(ringThickness.Value, 0.01f, 1f) * RingSteps),
             1, RingSteps);
         if (ringTexture == null || ringTextureThickness != steps)
         {
@@ -1456,7 +1455,7 @@ public sealed class AimingPlugin : BaseUnityPlugin
         float outer = centre - 1f;
         // Example: with 10 steps, outer is 62.5 and inner is 62.5 × 0.9 = 56.25. With 100 steps,
         // inner is 0 and the disc is solid.
-        float inner = outer * (1f - steps / MaxRange);
+        float inner = outer * (1f - steps / (float)RingSteps);
         var pixels = new Color32[128 * 128];
         for (int y = 0; y < 128; y++)
         for (int x = 0; x < 128; x++)
