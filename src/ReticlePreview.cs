@@ -71,7 +71,7 @@ internal static class ReticlePreview
                 float dy = py - center;
                 float rx = dx * cos - dy * sin;
                 float ry = dx * sin + dy * cos;
-                float armCoverage = Arm(rx, ry, gap, thickness, arm);
+                float armCoverage = Arms(rx, ry, gap, thickness, arm);
                 float distance = Mathf.Sqrt(dx * dx + dy * dy);
                 // Both radii get a 1px soft edge; when band is 0, the inner test is dropped and a
                 // filled disc is drawn.
@@ -89,9 +89,9 @@ internal static class ReticlePreview
     }
 
     // Four bars forming a plus around an open gap, with a square dot in the middle.
-    private static float Arm(float x, float y, float gap, float bar, float arm)
+    private static float Arms(float x, float y, float gap, float thickness, float arm)
     {
-        float half = bar * 0.5f;
+        float half = thickness * 0.5f;
         return Mathf.Max(
             Mathf.Max(
                 Mathf.Max(Bar(x, y, gap, gap + arm, -half, half), Bar(x, y, -gap - arm, -gap, -half, half)),
