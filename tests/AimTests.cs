@@ -11,7 +11,7 @@ using ZombieGhost.Rebind;
 
 namespace Tests;
 
-// Jobs 2, 3, 4, 12 and 13: the aim key, mouse look, the reticle, diagnostics and quit.
+// The aim key, mouse look, the reticle, diagnostics and quit.
 public class AimTests
 {
     static bool Aiming(Game game) => game.Cursors.CurrentCursor == CursorManager.CursorState.Hidden;

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests;
 
-// Jobs 5 to 8: the aim point, the minimap, the click-to-walk gate and the separate action buttons.
+// The aim point, the minimap, the click-to-walk gate and the separate action buttons.
 public class GameTests
 {
     const string Separate = "[Aiming]\nSeparateActionButtons = true\nAttackBinding = <Keyboard>/f\n";

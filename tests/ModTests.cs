@@ -7,7 +7,7 @@ using ZombieGhost.Rebind;
 
 namespace Tests;
 
-// Jobs 9 to 11: Rebind, Mod Menu and the reticle preview.
+// Rebind, Mod Menu and the reticle preview.
 public class ModTests
 {
     [Fact]

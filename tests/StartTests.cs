@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests;
 
-// Job 1: the host adds the plug-in.
+// The host adds the plug-in.
 public class StartTests
 {
     [Fact]
